@@ -168,4 +168,10 @@ namespace WorldEditorBridge.Api {
         public float Y { get; }
         public float Z { get; }
     }   // AppliedObject
+
+    public sealed class Zone {
+        public Zone(int x, int y) { X = x; Y = y; }
+        public int X { get; }
+        public int Y { get; }
+    }   // Zone
 }   // WorldEditorBridge.Api
